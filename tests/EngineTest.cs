@@ -90,13 +90,21 @@ namespace Tests
             Assert.True(done());
         }
 
-        protected AssetBundle Download(LoadAssetBundle loader)
+        /// <summary>
+        /// Starts a call with its callback, then runs frames until the callback has answered.
+        /// </summary>
+        protected static T Answer<T>(Action<Action<T>> start)
         {
-            AssetBundle result = null;
+            T result = default(T);
             bool answered = false;
-            loader.OnComplete(bundle => { result = bundle; answered = true; }).LoadOnZeroScene();
+            start(value => { result = value; answered = true; });
             RunFrames(() => answered);
             return result;
+        }
+
+        protected static AssetBundle Download(LoadAssetBundle loader)
+        {
+            return Answer<AssetBundle>(done => loader.OnComplete(done).LoadOnZeroScene());
         }
 
         public void Dispose()

@@ -79,17 +79,11 @@ namespace Tests
         [Fact]
         public void LoadManifestBundle_GivesTheManifest_OrNullAtTheFirstError()
         {
-            AssetBundleManifest result = null;
-            bool answered = false;
-            new LoadManifestBundle(url + "StandaloneLinux64/StandaloneLinux64").OnComplete(manifest => { result = manifest; answered = true; }).LoadOnZeroScene();
-            RunFrames(() => answered);
-            Assert.Equal(new[] { "english_texts", "russian_texts" }, result.GetAllAssetBundles());
+            var manifest = Answer<AssetBundleManifest>(done => new LoadManifestBundle(url + "StandaloneLinux64/StandaloneLinux64").OnComplete(done).LoadOnZeroScene());
+            Assert.Equal(new[] { "english_texts", "russian_texts" }, manifest.GetAllAssetBundles());
 
             files["/StandaloneLinux64/StandaloneLinux64"] = (500, manifest_text);
-            answered = false;
-            new LoadManifestBundle().OnComplete(manifest => { result = manifest; answered = true; }).SetVersion(2).LoadOnZeroScene();
-            RunFrames(() => answered);
-            Assert.Null(result);
+            Assert.Null(Answer<AssetBundleManifest>(done => new LoadManifestBundle().OnComplete(done).SetVersion(2).LoadOnZeroScene()));
             Assert.Equal(2, requests);
         }
     }

@@ -14,13 +14,9 @@ namespace Tests
     {
         const string cache_index_pref = "MainManifestCacheVersion";
 
-        AssetBundleManifest GetManifest(bool force_up_version = false)
+        static AssetBundleManifest GetManifest(bool force_up_version = false)
         {
-            AssetBundleManifest result = null;
-            bool answered = false;
-            MainManifest.GetManifest(manifest => { result = manifest; answered = true; }, force_up_version);
-            RunFrames(() => answered);
-            return result;
+            return Answer<AssetBundleManifest>(done => MainManifest.GetManifest(done, force_up_version));
         }
 
         [Fact]

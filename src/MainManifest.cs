@@ -421,6 +421,17 @@ namespace OBTAVEL.AssetBundles
                     // editor.
                     yield return new WaitForSeconds(Application.isEditor ? 0.5f : 3);
                 }
+
+                // A loader finished elsewhere, also while it waits between retries, drops its
+                // pause handler and network panel here.
+                if (isDone)
+                {
+                    if (!cached_version)
+                    {
+                        ApplicationEventAgent.OnPause -= ApplicationPauseAgent_Event;
+                    }
+                    if (network_panel != null) { network_panel.HideMessage(); }
+                }
             }
             else
             {

@@ -590,14 +590,13 @@ namespace OBTAVEL.AssetBundles
         {
             if (bundle)
             {
-                AssetBundle manifestBundle = bundle;
                 AssetBundleManifest manifest = bundle.LoadAsset<AssetBundleManifest>("AssetBundleManifest");
 
                 if (OnLoadDone != null) { OnLoadDone(manifest); }
 
                 // Unloading with false keeps the manifest object alive; it waits a frame so
                 // callbacks can use it first.
-                NextFrameCall.Add(delegate { manifestBundle.Unload(false); });
+                NextFrameCall.Add(delegate { bundle.Unload(false); });
             }
             else if (OnLoadDone != null)
             {
